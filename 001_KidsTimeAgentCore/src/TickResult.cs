@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace KidsTime.Agent.Core;
+
+/// <summary>What one tick decided. No IO — Host executes.</summary>
+public sealed record TickResult(IReadOnlyList<Closure> Closures, IReadOnlyList<Notice> Notices, bool Sleep = false);
