@@ -112,7 +112,7 @@ public sealed class EnforcementEngine
 
             if (left <= 0)
             {
-                var reason = byPool ? CloseReason.DailyPool : CloseReason.AppLimit;
+                var reason = byPool ? CloseReason.GamePool : CloseReason.AppLimit;
                 closures.AddRange(group.Select(app => new Closure(app.Pid, exe, name, reason)));
                 if (State.Shown.Add($"{limitKey}:up"))
                     notices.Add(Messages.Closed(name, reason));

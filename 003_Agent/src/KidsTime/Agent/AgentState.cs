@@ -16,7 +16,7 @@ public sealed record DeviceConfig(string ServerUrl, Guid MachineId, string Machi
 
 public sealed class AgentFiles
 {
-    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     public AgentFiles(string root) => Root = root;
     public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KidsTime");
     /// <summary>
