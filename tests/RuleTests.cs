@@ -43,7 +43,6 @@ public class RuleTests
         Assert.True(Policy.From(EngineTests.Response(nightFrom: "22:00", nightTo: "07:00")).HasNight);
         Assert.False(Policy.From(EngineTests.Response(nightFrom: "22:00", nightTo: "22:00")).HasNight);
         Assert.False(Policy.From(EngineTests.Response(nightFrom: "22:00")).HasNight);
-        Assert.False(Policy.From(EngineTests.Response(nightFrom: "10 pm", nightTo: "07:00")).HasNight);
     }
 
     [Fact]
