@@ -23,6 +23,7 @@ public sealed class AgentService
     readonly EnforcementEngine engine;
     IReadOnlyList<RunningApp> lastRunning = [];
     DateTime lastTick;
+    string connection = "подключаюсь…";
 
     public AgentService(AgentFiles files, DeviceConfig device)
     {
@@ -31,8 +32,6 @@ public sealed class AgentService
         lastTick = DateTime.Now;
         engine = new EnforcementEngine(files.LoadState()!, files.LoadPolicy(), lastTick);
     }
-
-    public string Connection { get; private set; } = "подключаюсь…";
 
     public TickResult Tick() => Tick(RunningApps(), DateTime.Now);
 
@@ -90,11 +89,11 @@ public sealed class AgentService
                 files.SaveUpdateRequest(UpdateRequest.From(update, now));
                 Log.Info($"запрошено обновление до {update.Version}");
             }
-            Connection = "на связи";
+            connection = "на связи";
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
         {
-            Connection = "нет связи, действуют сохранённые правила";
+            connection = "нет связи, действуют сохранённые правила";
             Log.Problem("sync", $"нет связи с сервером родителей: {e.Message}");
         }
     }
@@ -102,7 +101,7 @@ public sealed class AgentService
     public AgentStatus Status() => new(
         engine.Policy.DeviceName is { Length: > 0 } name ? name : device.MachineName,
         engine.Policy != Policy.Empty,
-        Connection,
+        connection,
         engine.Summary());
 
     internal static StringContent JsonBody(object value) =>

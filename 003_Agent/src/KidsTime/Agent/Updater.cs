@@ -33,11 +33,10 @@ public static class Updater
                 }
 
                 using var response = await AgentService.Http.GetAsync(server.TrimEnd('/') + "/api/agent/release");
-                if (response.StatusCode != HttpStatusCode.NotFound) response.EnsureSuccessStatusCode();
-                files.SaveNightlyCheck(DateTime.Now);
                 var release = response.StatusCode == HttpStatusCode.NotFound
                     ? null
-                    : JsonSerializer.Deserialize<AgentRelease>(await response.Content.ReadAsStringAsync(), AgentFiles.Json);
+                    : JsonSerializer.Deserialize<AgentRelease>(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync(), AgentFiles.Json);
+                files.SaveNightlyCheck(DateTime.Now);
                 if (release == null || !UpdatePlanner.IsNewer(release.Version, AgentService.Version))
                 {
                     Write($"новой версии нет, стоит {AgentService.Version}");
@@ -50,7 +49,8 @@ public static class Updater
             var failure = await InstallAsync(files, request);
             if (failure == null)
             {
-                Finish(files, request, true, "установлено");
+                files.SaveUpdateResult(new UpdateResult(request.Version, true, "установлено", DateTime.Now));
+                files.DeleteUpdateRequest();
                 Write($"версия {request.Version} установлена");
                 return 0;
             }
@@ -93,18 +93,8 @@ public static class Updater
     static void Fail(AgentFiles files, UpdateRequest request, string message)
     {
         var attempts = request.Attempts + 1;
-        if (attempts >= UpdatePlanner.MaxAttempts)
-        {
-            Finish(files, request, false, $"{message}; попыток: {attempts}, больше не пробую");
-            return;
-        }
         files.SaveUpdateResult(new UpdateResult(request.Version, false, message, DateTime.Now));
-        files.SaveUpdateRequest(request with { Attempts = attempts });
-    }
-
-    static void Finish(AgentFiles files, UpdateRequest request, bool ok, string message)
-    {
-        files.SaveUpdateResult(new UpdateResult(request.Version, ok, message, DateTime.Now));
-        files.DeleteUpdateRequest();
+        if (attempts >= UpdatePlanner.MaxAttempts) files.DeleteUpdateRequest();
+        else files.SaveUpdateRequest(request with { Attempts = attempts });
     }
 }

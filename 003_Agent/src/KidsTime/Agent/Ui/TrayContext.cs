@@ -45,15 +45,4 @@ public sealed class TrayContext : ApplicationContext
         foreach (var notice in notices)
             icon.ShowBalloonTip(10000, notice.Title, notice.Text, notice.Kind == NoticeKind.Warning ? ToolTipIcon.Warning : ToolTipIcon.Info);
     }
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing)
-        {
-            tickTimer.Dispose();
-            syncTimer.Dispose();
-            icon.Dispose();
-        }
-        base.Dispose(disposing);
-    }
 }
