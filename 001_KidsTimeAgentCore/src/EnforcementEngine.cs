@@ -77,7 +77,7 @@ public sealed class EnforcementEngine
             if (!IsForbidden(group.Key, out _))
             {
                 counter.Seconds += seconds;
-                if (Policy.CategoryOf(group.Key) == "game") anyGameRunning = true;
+                if (Policy.CategoryOf(group.Key) == AppCategories.Game) anyGameRunning = true;
             }
         }
 
@@ -102,7 +102,7 @@ public sealed class EnforcementEngine
 
             var name = counter.DisplayName;
             var appLeft = AppSecondsLeft(exe);
-            var poolLeft = Policy.CategoryOf(exe) == "game" ? PoolSecondsLeft() : double.PositiveInfinity;
+            var poolLeft = Policy.CategoryOf(exe) == AppCategories.Game ? PoolSecondsLeft() : double.PositiveInfinity;
 
             var left = Math.Min(appLeft, poolLeft);
             if (double.IsPositiveInfinity(left)) continue;
@@ -125,8 +125,8 @@ public sealed class EnforcementEngine
             if (!State.Shown.Add($"{limitKey}:{dueWarning}")) continue;
 
             // Более ранние пороги считаем показанными: пропущенное напоминание уже не нужно.
-            foreach (var forgotten in WarnAtSeconds.Where(threshold => threshold > dueWarning))
-                State.Shown.Add($"{limitKey}:{forgotten}");
+            foreach (var skipped in WarnAtSeconds.Where(threshold => threshold > dueWarning))
+                State.Shown.Add($"{limitKey}:{skipped}");
 
             notices.Add(Messages.Warning(name, left, byPool));
         }
@@ -161,13 +161,13 @@ public sealed class EnforcementEngine
             var left = (from.ToTimeSpan() - time.ToTimeSpan()).TotalSeconds;
             if (left < 0) left += TimeSpan.FromDays(1).TotalSeconds;
 
-            var ripeNow = WarnAtSeconds.Where(threshold => left <= threshold).DefaultIfEmpty(0).Min();
-            if (ripeNow > 0)
+            var dueWarning = WarnAtSeconds.Where(threshold => left <= threshold).DefaultIfEmpty(0).Min();
+            if (dueWarning > 0)
             {
-                if (State.Shown.Add($"night:{ripeNow}"))
+                if (State.Shown.Add($"night:{dueWarning}"))
                 {
-                    foreach (var forgotten in WarnAtSeconds.Where(threshold => threshold > ripeNow))
-                        State.Shown.Add($"night:{forgotten}");
+                    foreach (var skipped in WarnAtSeconds.Where(threshold => threshold > dueWarning))
+                        State.Shown.Add($"night:{skipped}");
 
                     notices.Add(Messages.NightSoon(from, left));
                 }
@@ -260,7 +260,7 @@ public sealed class EnforcementEngine
             return true;
         }
 
-        if (Policy.Mode == "whitelist" && Policy.CategoryOf(exe) == "new")
+        if (Policy.Mode == AccessModes.Whitelist && Policy.CategoryOf(exe) == AppCategories.New)
         {
             reason = CloseReason.NotAllowed;
             return true;

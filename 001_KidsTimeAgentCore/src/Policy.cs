@@ -16,7 +16,7 @@ public sealed record Policy(
     TimeOnly? NightFrom = null,
     TimeOnly? NightTo = null)
 {
-    public static readonly Policy Empty = new(0, "", "blacklist", null,
+    public static readonly Policy Empty = new(0, "", AccessModes.Blacklist, null,
         new Dictionary<string, AppPolicy>());
 
     public static Policy From(SyncResponse response) =>
@@ -37,5 +37,5 @@ public sealed record Policy(
 
     /// <summary>Lookup by exe name. Unknown = "new".</summary>
     public string CategoryOf(string exeName) =>
-        Apps.TryGetValue(exeName, out var app) ? app.Category : "new";
+        Apps.TryGetValue(exeName, out var app) ? app.Category : AppCategories.New;
 }
