@@ -1,4 +1,4 @@
 namespace KidsTime.Agent.Core;
 
-/// <summary>What the terminator does: close a window, politely.</summary>
+/// <summary>An app the agent closes, politely through its window, and why.</summary>
 public sealed record Closure(int Pid, string ExeName, string DisplayName, CloseReason Reason);

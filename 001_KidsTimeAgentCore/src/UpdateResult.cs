@@ -1,4 +1,4 @@
 namespace KidsTime.Agent.Core;
 
-/// <summary>Feedback klienta o wykonaniu requestu update.</summary>
+/// <summary>The agent's report on how an update request went.</summary>
 public sealed record UpdateResult(string Version, bool Ok, string Message, DateTime At);
